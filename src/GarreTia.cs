@@ -429,15 +429,18 @@ namespace LicenceClient
         {
             Trace.WriteLine(string.Format(CultureInfo.InvariantCulture, "Dispose({0})", disposing), _TC);
 
-            if (m_PollTimer != null)
+            lock (m_ActivityLock)
             {
-                m_PollTimer.Stop();
+                if (m_PollTimer != null)
+                {
+                    m_PollTimer.Stop();
 
-                m_PollTimer.Dispose();
+                    m_PollTimer.Dispose();
 
-                m_PollTimer = null;
+                    m_PollTimer = null;
+                }
+                DisconnectFromServer();
             }
-            DisconnectFromServer();
         }
 
         string Hello()
@@ -594,6 +597,8 @@ namespace LicenceClient
                 {
                     return false;
                 }
+
+                AddPollTimer();
                 
                 if (SendMessage(msgConnect + " " + appName + "," + user))
                 {
@@ -1228,8 +1233,9 @@ namespace LicenceClient
         }
 
         /// <summary>
-        /// The handler runs on a thread-pool thread. m_ConnectionId is checked without the lock, so
-        /// the poll is skipped when there is no connection.
+        /// The handler runs on a thread-pool thread. m_ConnectionId is checked without the lock, and
+        /// again under it, so the poll is skipped when there is no connection, also after a
+        /// Disconnect or Dispose that ran while the handler waited for the lock.
         /// </summary>
         void m_PollTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
@@ -1248,9 +1254,12 @@ namespace LicenceClient
             if (ticksSinceLastPoll > nHeartbeat + 15000)
             {
                 Trace.WriteLine(string.Format(CultureInfo.InvariantCulture, "Last poll was {0} ticks ago at {1} so backing off.", ticksSinceLastPoll, m_TimeOfLastPoll), _TC);
-                m_RetestStateNextPoll = true;
+                lock (m_ActivityLock)
+                {
+                    m_RetestStateNextPoll = true;
 
-                ResetPollTimer(true);
+                    ResetPollTimer(true);
+                }
 
                 return;
             }
@@ -1261,6 +1270,11 @@ namespace LicenceClient
                 // interleave with caller requests on the shared reply fields.
                 lock (m_ActivityLock)
                 {
+                    if (string.IsNullOrWhiteSpace(m_ConnectionId))
+                    {
+                        return;
+                    }
+
                     bool PingWorked = false;
 
                     if (SendMessage(msgPing + " " + m_ConnectionId) && m_LastReplyStatus)
@@ -1291,7 +1305,8 @@ namespace LicenceClient
 
                             // The data source and lock are cleared before SetDataSource so the
                             // server sees a fresh set. The lock is only taken again if it was held
-                            // before.
+                            // before. When the ping failed, a failed set puts them back for the
+                            // reconnect below.
                             m_DataSource = string.Empty;
 
                             m_HaveLock = false;
@@ -1309,6 +1324,13 @@ namespace LicenceClient
                             else
                             {
                                 Trace.WriteLine("It would appear that we have lost our datasource and lock!", _TC);
+
+                                if (!PingWorked)
+                                {
+                                    m_DataSource = wsDS;
+
+                                    m_HaveLock = HadLock;
+                                }
                             }
                         }
                     }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Reflection;
 using LicenceClient;
 using Stubs;
 using Xunit;
@@ -278,6 +279,29 @@ namespace LicenceClient.Tests
                     other.SetDataSource("Data");
                     Assert.False(other.LockDataSource());
                     Assert.Equal("Data source Data is locked by alice", other.LastError);
+                }
+            }
+
+            // A heartbeat that fires late, then polls while the server is down, keeps the data
+            // source and lock for the reconnect.
+            server = new LicenceServer(0, CustomerName);
+            port = server.Port;
+            using (IGarreTia client = NewClient(server))
+            {
+                client.Connect("App", "alice");
+                client.SetDataSource("Data");
+                Assert.True(client.LockDataSource());
+
+                server.Stop();
+                typeof(GarreTia).GetField("m_TimeOfLastPoll", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(client, DateTime.Now.AddMinutes(-5));
+                MethodInfo heartbeat = typeof(GarreTia).GetMethod("m_PollTimer_Elapsed", BindingFlags.NonPublic | BindingFlags.Instance);
+                heartbeat.Invoke(client, new object[] { null, null });
+                heartbeat.Invoke(client, new object[] { null, null });
+
+                using (var restarted = new LicenceServer(port, CustomerName))
+                {
+                    Assert.True(client.IsConnected);
+                    Assert.True(client.HaveLock);
                 }
             }
         }
