@@ -668,7 +668,7 @@ namespace LicenceClient
 
         bool GetLicence(int product, string dataSource)
         {
-            bool Response = true; ;
+            bool Response = true;
 
             m_LastError = string.Empty;
 
@@ -1631,9 +1631,7 @@ namespace LicenceClient
 
                     client.GetStream().Close();
 
-                    Thread.Sleep(50);
-
-                    Thread.Sleep(50);
+                    Thread.Sleep(100);
 
                     return true;
                 }
@@ -1866,9 +1864,9 @@ namespace LicenceClient
 
         void TraceException(Exception ex)
         {   
-	        System.Diagnostics.Trace.WriteLine(ex.Message, _TC);
+	        Trace.WriteLine(ex.Message, _TC);
 
-	        System.Diagnostics.Trace.WriteLine(ex.StackTrace, _TC);
+	        Trace.WriteLine(ex.StackTrace, _TC);
 
             // Overwrites LastError, so the exception text takes the place of any earlier message.
             m_LastError = ex.Message;
