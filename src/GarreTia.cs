@@ -1246,14 +1246,14 @@ namespace LicenceClient
 
             // The cast applies to TotalSeconds before the multiply, so this is whole seconds times
             // 1000. For example, 137.8 s gives 137000 ms.
-            long ticksSinceLastPoll = (long)(DateTime.Now - m_TimeOfLastPoll).TotalSeconds * 1000;
+            long millisecondsSinceLastPoll = (long)(DateTime.Now - m_TimeOfLastPoll).TotalSeconds * 1000;
 
             // If more than 135000 ms have passed since the last reset (120000 + 15000), the
             // heartbeat fired late, for example after a sleep or suspend. The next poll then
             // checks licence and lock again and switches to the 20 s fast rate.
-            if (ticksSinceLastPoll > nHeartbeat + 15000)
+            if (millisecondsSinceLastPoll > nHeartbeat + 15000)
             {
-                Trace.WriteLine(string.Format(CultureInfo.InvariantCulture, "Last poll was {0} ticks ago at {1} so backing off.", ticksSinceLastPoll, m_TimeOfLastPoll), _TC);
+                Trace.WriteLine(string.Format(CultureInfo.InvariantCulture, "Last poll was {0} ticks ago at {1} so backing off.", millisecondsSinceLastPoll, m_TimeOfLastPoll), _TC);
                 lock (m_ActivityLock)
                 {
                     m_RetestStateNextPoll = true;
@@ -1299,7 +1299,7 @@ namespace LicenceClient
 
                         if (!string.IsNullOrWhiteSpace(m_DataSource))
                         {
-                            string wsDS = m_DataSource;
+                            string dataSource = m_DataSource;
 
                             bool HadLock = m_HaveLock;
 
@@ -1311,7 +1311,7 @@ namespace LicenceClient
 
                             m_HaveLock = false;
 
-                            if (SetDataSource(wsDS))
+                            if (SetDataSource(dataSource))
                             {
                                 if (HadLock)
                                 {
@@ -1327,7 +1327,7 @@ namespace LicenceClient
 
                                 if (!PingWorked)
                                 {
-                                    m_DataSource = wsDS;
+                                    m_DataSource = dataSource;
 
                                     m_HaveLock = HadLock;
                                 }
@@ -1848,11 +1848,11 @@ namespace LicenceClient
         {
 	        if (v is string)
 	        {
-		        string wsV = Convert.ToString(v, CultureInfo.InvariantCulture);
+		        string text = Convert.ToString(v, CultureInfo.InvariantCulture);
 
 		        // Strings starting with T or Y in any case, and "1" or "-1", count as true;
 		        // anything else, including an empty string, is false.
-		        if (wsV.StartsWith("T", StringComparison.OrdinalIgnoreCase) || wsV.StartsWith("Y", StringComparison.OrdinalIgnoreCase) || (wsV == "1") || (wsV == "-1"))
+		        if (text.StartsWith("T", StringComparison.OrdinalIgnoreCase) || text.StartsWith("Y", StringComparison.OrdinalIgnoreCase) || (text == "1") || (text == "-1"))
                 {
 			        return true;
 		        }
